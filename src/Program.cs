@@ -548,3 +548,77 @@ public sealed class TransparentLogView : Control
         Invalidate();
     }
 }
+
+// The thin progress line under the status text, drawn in the same transparent style as the log.
+public sealed class TransparentProgressLine : Control
+{
+    private readonly System.Windows.Forms.Timer _marqueeTimer = new();
+    private ProgressBarStyle _style = ProgressBarStyle.Continuous;
+    private int _value;
+    /// <summary>
+    /// In Marquee style, the left edge of the sliding segment, in pixels.
+    /// </summary>
+    private int _marqueeOffset;
+
+    public TransparentProgressLine()
+    {
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer |
+                 ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
+        BackColor = Color.Transparent;
+        ForeColor = Color.FromArgb(19, 88, 192);
+        TabStop = false;
+        _marqueeTimer.Tick += (_, _) =>
+        {
+            // The segment, a fifth of the width, enters at the left and leaves at the right.
+            _marqueeOffset = _marqueeOffset >= Width ? -Width / 5 : _marqueeOffset + 4;
+            Invalidate();
+        };
+    }
+
+    public int Minimum { get; set; }
+
+    public int Maximum { get; set; } = 100;
+
+    public int Value
+    {
+        get => _value;
+        set { _value = value; Invalidate(); }
+    }
+
+    /// <summary>
+    /// The delay between marquee steps, in milliseconds.
+    /// </summary>
+    public int MarqueeAnimationSpeed
+    {
+        get => _marqueeTimer.Interval;
+        set => _marqueeTimer.Interval = Math.Max(1, value);
+    }
+
+    public ProgressBarStyle Style
+    {
+        get => _style;
+        set
+        {
+            _style = value;
+            _marqueeTimer.Enabled = value == ProgressBarStyle.Marquee;
+            Invalidate();
+        }
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        base.OnPaint(e);
+        using var brush = new SolidBrush(ForeColor);
+        if (_style == ProgressBarStyle.Marquee)
+            e.Graphics.FillRectangle(brush, _marqueeOffset, 0, Width / 5, Height);
+        else if (Maximum > Minimum)
+            // For example, 30 of 0–100 on a 696 px line fills 208 px.
+            e.Graphics.FillRectangle(brush, 0, 0, Width * (_value - Minimum) / (Maximum - Minimum), Height);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _marqueeTimer.Dispose();
+        base.Dispose(disposing);
+    }
+}
