@@ -14,7 +14,7 @@ public sealed class LauncherTests : IDisposable
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
     private readonly long _logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
-    private string Source => Path.Combine(_root, "source");
+    private string Source => Path.Combine(_root, "share", "source");
     private string Install => Path.Combine(_root, "install");
     private string Trace => Path.Combine(Install, "istart-started.log");
 
@@ -107,10 +107,9 @@ public sealed class LauncherTests : IDisposable
             Assert.True(Ui.WaitFor(() => File.Exists(Trace)));
 
             // Started again on the same release: nothing is copied, and the client starts again.
-            var installed = DateTime.Now.AddDays(-1);
-            File.SetLastWriteTime(Path.Combine(Install, "IStart.exe"), installed);
+            File.WriteAllText(Path.Combine(Install, "lib", "Infoclinica.Core.dll"), "local");
             Assert.Empty(Ui.Run(new LauncherForm(Config(null, "lib/Infoclinica.Core.dll"))));
-            Assert.Equal(installed, File.GetLastWriteTime(Path.Combine(Install, "IStart.exe")));
+            Assert.Equal("local", File.ReadAllText(Path.Combine(Install, "lib", "Infoclinica.Core.dll")));
             Assert.Contains("Установка актуальна: релиз 2026.12.1.", LogSince());
             Assert.True(Ui.WaitFor(() => File.ReadAllLines(Trace).Length == 2));
         });
@@ -121,8 +120,9 @@ public sealed class LauncherTests : IDisposable
     {
         Ui.OnUiThread(() =>
         {
-            // A required file that no release holds keeps the startup check from starting the client.
-            var form = new LauncherForm(Config(null, "missing.txt"));
+            // Only the newer release holds the required file, so the startup check does not start
+            // the client, and the button's check leaves a ready installation.
+            var form = new LauncherForm(Config(null, "lib/new.dll"));
             var check = Ui.Find<Button>(form, "Проверить обновления");
             var done = CheckDone(form);
             Ui.Run(form,
@@ -154,6 +154,7 @@ public sealed class LauncherTests : IDisposable
             File.Copy(Path.Combine(Source, "IStart.exe"), Path.Combine(Install, "IStart.exe"));
             var form = new LauncherForm(Config(Path.Combine(_root, "none"), "lib/Infoclinica.Core.dll"));
             var launch = Ui.Find<Button>(form, "Запустить Инфоклинику");
+            var log = Ui.All(form).OfType<TransparentLogView>().Single();
 
             var boxes = Ui.Run(form,
                 CheckDone(form),
@@ -168,6 +169,7 @@ public sealed class LauncherTests : IDisposable
             Assert.True(form.IsDisposed);
             Assert.True(Ui.WaitFor(() => File.Exists(Trace)));
             Assert.Contains("Запущена локальная Инфоклиника.", LogSince());
+            Assert.EndsWith("Запущена локальная Инфоклиника.", Ui.Field<List<string>>(log, "_entries").Last());
         });
     }
 
@@ -183,7 +185,7 @@ public sealed class LauncherTests : IDisposable
             Assert.Equal("Нет связи", server.Text);
             Assert.True(Ui.WaitFor(() => File.Exists(Trace)));
 
-            // The form's window leaves its context on this thread, so the probe is awaited here.
+            // This thread holds WinForms' context, which nothing pumps now, so the task is waited on.
             var silent = StartupProbe.CheckAsync(() =>
             {
                 Thread.Sleep(2000);
@@ -199,6 +201,7 @@ public sealed class LauncherTests : IDisposable
     {
         Ui.OnUiThread(() =>
         {
+            File.WriteAllText(Path.Combine(Source, "..", "escaped.txt"), "x");
             File.WriteAllText(Path.Combine(Source, "release.json"),
                 "{ \"ReleaseId\": \"bad\", \"Files\": [\"IStart.exe\", \"../escaped.txt\"] }");
             var form = new LauncherForm(Config());
@@ -215,7 +218,7 @@ public sealed class LauncherTests : IDisposable
             Assert.Empty(boxes);
             Assert.False(File.Exists(Trace));
             Assert.False(File.Exists(Path.Combine(_root, "escaped.txt")));
-            Assert.Throws<InvalidOperationException>(() => Tools.SafeJoin(Install, Path.Combine(_root, "x")));
+            Assert.Throws<InvalidOperationException>(() => Tools.SafeJoin(Install, Path.Combine(Install, "x")));
         });
     }
 
@@ -227,6 +230,8 @@ public sealed class LauncherTests : IDisposable
             var form = new LauncherForm(Config(Path.Combine(_root, "none")));
             var close = Ui.Find<Button>(form, "×");
             var start = Point.Empty;
+            void Installing(bool on) => typeof(LauncherForm)
+                .GetField("_installing", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, on);
             var boxes = Ui.Run(form,
                 CheckDone(form),
                 () =>
@@ -240,16 +245,14 @@ public sealed class LauncherTests : IDisposable
                 },
                 () =>
                 {
-                    typeof(LauncherForm).GetField("_installing", BindingFlags.NonPublic | BindingFlags.Instance)!
-                        .SetValue(form, true);
+                    Installing(true);
                     close.PerformClick();
                     form.Close();
                     return form.Visible;
                 },
                 () =>
                 {
-                    typeof(LauncherForm).GetField("_installing", BindingFlags.NonPublic | BindingFlags.Instance)!
-                        .SetValue(form, false);
+                    Installing(false);
                     return Click(close);
                 });
 
