@@ -38,7 +38,7 @@ public sealed partial class LauncherForm
                     // and before the launcher may close.
                     await Task.Yield();
                 }
-                _status.Text = "Инфоклиника обновлена";
+                _status.Text = "Проверка обновлений завершена";
                 _detail.Text = "Установлен релиз " + release;
             }
             else

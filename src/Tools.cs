@@ -7,7 +7,7 @@ public static class Tools
     public static T ReadJson<T>(string path)
     {
         return JsonSerializer.Deserialize<T>(File.ReadAllText(path))
-               ?? throw new InvalidDataException("Пустой файл настроек: " + path);
+               ?? throw new InvalidDataException("Файл не содержит данных: " + path);
     }
 
     /// <summary>
