@@ -5,7 +5,7 @@ using System.Runtime.ExceptionServices;
 namespace PelreRia.Infoclinica.Launcher.Tests;
 
 /// <summary>
-/// Drives the launcher's windows on the test's own message loop.
+/// Drives the launcher's windows on the message loop of the tests' one UI thread.
 /// </summary>
 internal static class Ui
 {
