@@ -42,7 +42,7 @@ public sealed partial class LauncherForm : Form
     private readonly LauncherConfig _config;
     private readonly Label _status;
     private readonly Label _detail;
-    private readonly Label _version;
+    private readonly Label _installFolder;
     private readonly Label _serverState;
     private readonly Panel _serverDot;
     private readonly TransparentProgressLine _progress;
@@ -249,14 +249,14 @@ public sealed partial class LauncherForm : Form
         };
         Controls.Add(_progress);
 
-        _version = new Label
+        _installFolder = new Label
         {
             Text = "Локальный каталог: " + config.InstallPath,
             Left = 65, Top = 460, Width = 690, Height = 20,
             ForeColor = Secondary, Font = new Font("Segoe UI", 8.5F),
             BackColor = Color.Transparent
         };
-        Controls.Add(_version);
+        Controls.Add(_installFolder);
 
         _log = new TransparentLogView
         {
