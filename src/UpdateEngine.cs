@@ -21,8 +21,8 @@ public static partial class StartupProbe
         // readFeed runs on the thread pool so a blocking read cannot hold up the caller. On
         // timeout it is not cancelled, and the result carries only Timeout.
         var probe = Task.Run(readFeed);
-        var result = await Task.WhenAny(probe, Task.Delay(timeout)).ConfigureAwait(false);
-        return result == probe ? await probe.ConfigureAwait(false) : new UpdateProbeResult(UpdateProbeStatus.Timeout);
+        var finished = await Task.WhenAny(probe, Task.Delay(timeout)).ConfigureAwait(false);
+        return finished == probe ? await probe.ConfigureAwait(false) : new UpdateProbeResult(UpdateProbeStatus.Timeout);
     }
 }
 
